@@ -82,7 +82,7 @@ public class Program
         builder.Services.AddHttpClient(Options.DefaultName, options =>
         {
             options.Timeout = TimeSpan.FromSeconds(60000);
-        });
+        }).ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { UseCookies = false });
         var app = builder.Build();
 
         // 요청을 보낼 상위 서버 주소 (SsoAddress → BaseUrl → 기본값 순)
