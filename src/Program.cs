@@ -52,6 +52,7 @@ public class Program
                 return new BadRequestObjectResult(context.ModelState);
             };
         });
+        builder.Services.ConfigureHttpJsonOptions(options => options.SerializerOptions.PropertyNamingPolicy = null);
 
         builder.Services.AddCors(options =>
         {
