@@ -30,6 +30,7 @@ public class UpstreamFixture : IDisposable
         string line;
         while ((line = process.StandardOutput.ReadLine()) != null && !line.Contains("Now listening on: ")) { }
         Address = line.Substring(line.IndexOf("http://"));
+        process.StandardOutput.ReadToEndAsync();
     }
 
     public void Dispose()
