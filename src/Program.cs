@@ -133,6 +133,8 @@ public class Program
                 {
                     continue;
                 }
+                // 응답 본문을 UTF-8 문자열로 읽으므로 압축된 응답을 받지 않도록 accept-encoding은 넘기지 않음
+                if (headerName == "accept-encoding") continue;
 
                 forwardRequest.Headers.TryAddWithoutValidation(header.Key, header.Value.ToArray());
             }

@@ -1,5 +1,6 @@
 // Stand-in for the upstream portal server that src/Program.cs relays POST requests and
 // /temp_attachment downloads to. It is not that server: it only echoes what it receives
+// (compressed when the request accepts it, as a web server does)
 // and serves files from the folder of its setting AttachmentsPath (default: working folder).
 using System;
 using System.IO;
@@ -15,7 +16,9 @@ public class Program
     {
         var builder = WebApplication.CreateBuilder(args);
         builder.Services.ConfigureHttpJsonOptions(options => options.SerializerOptions.PropertyNamingPolicy = null);
+        builder.Services.AddResponseCompression();
         var app = builder.Build();
+        app.UseResponseCompression();
 
         // POST 요청: 받은 경로, 본문, 쿠키를 JSON으로 돌려주고 새 세션 쿠키를 발급
         app.MapPost("/{**path}", async (HttpContext context) =>

@@ -66,6 +66,7 @@ public class ProgramTests : IClassFixture<UpstreamFixture>
     private static Task<HttpResponseMessage> Post(HttpClient client, string path, string body, string cookie = null)
     {
         var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+        request.Headers.Add("Accept-Encoding", "gzip, deflate, br"); // 브라우저처럼 압축 응답을 허용
         if (cookie != null) request.Headers.Add("Cookie", cookie);
         return client.SendAsync(request);
     }
