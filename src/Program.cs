@@ -89,13 +89,13 @@ public class Program
         // 요청을 보낼 상위 서버 주소 (SsoAddress → BaseUrl → 기본값 순)
         string GetUpstreamAddress()
         {
-            var appSettings = app.Configuration.GetSection("SsoAddress").Get<string>();
+            var ssoAddress = app.Configuration.GetSection("SsoAddress").Get<string>();
             var baseUrl = app.Configuration.GetSection("BaseUrl").Get<string>();
-            if (string.IsNullOrWhiteSpace(appSettings) && !string.IsNullOrWhiteSpace(baseUrl))
+            if (string.IsNullOrWhiteSpace(ssoAddress) && !string.IsNullOrWhiteSpace(baseUrl))
             {
                 return baseUrl.TrimEnd('/');
             }
-            if (!string.IsNullOrWhiteSpace(appSettings)) return appSettings;
+            if (!string.IsNullOrWhiteSpace(ssoAddress)) return ssoAddress;
             return "https://web.portal.example";
         }
 
@@ -110,8 +110,8 @@ public class Program
         app.MapPost("/{**catchAll}", async (HttpContext context, HttpClient httpClient) =>
         {
             // 1. 요청을 보낼 목적지 주소 설정 (상위 서버 주소 + 요청 경로)
-            var appSettings = GetUpstreamAddress();
-            var targetUrl = $"{appSettings}{context.Request.Path}";
+            var upstreamAddress = GetUpstreamAddress();
+            var targetUrl = $"{upstreamAddress}{context.Request.Path}";
 
             // 2. 백엔드로 보낼 요청 메시지 생성
             using var reader = new StreamReader(context.Request.Body);
