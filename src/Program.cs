@@ -80,9 +80,9 @@ public class Program
 
         builder.Services.AddHttpContextAccessor();
         // 외부 서버 호출용 HttpClient
-        builder.Services.AddHttpClient(Options.DefaultName, options =>
+        builder.Services.AddHttpClient(Options.DefaultName, client =>
         {
-            options.Timeout = TimeSpan.FromSeconds(60000);
+            client.Timeout = TimeSpan.FromSeconds(60000);
         }).ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { UseCookies = false });
         var app = builder.Build();
 
